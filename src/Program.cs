@@ -32,7 +32,7 @@ namespace MFUtility64
                     case "filecopy" :
                         try
                         {                            
-                            if (File.Exists(arg[1]))
+                            if (File.Exists(arrPath[1]))
                             {
                                 try
                                 {
@@ -41,6 +41,7 @@ namespace MFUtility64
                                         File.SetAttributes(arrPath[2], FileAttributes.Normal);
                                     }
                                     File.Delete(arrPath[2]);
+                                    File.Copy(arrPath[1], arrPath[2]);
                                 }
                                 catch (Exception)
                                 { }

@@ -56,5 +56,20 @@ namespace MFUtility64.Tests
             Assert.Equal("b", File.ReadAllText(Path.Combine(dir, "dst", "new", "sub", "b.txt")));
             Assert.False(Directory.Exists(Path.Combine(dir, "nothing")));
         }
+
+        [Fact]
+        public void FileCopyReplacesAReadOnlyTargetAndKeepsItForAMissingSource()
+        {
+            string target = Path.Combine(dir, "b.txt");
+            File.WriteAllText(Path.Combine(dir, "a.txt"), "new");
+            File.WriteAllText(target, "old");
+            File.SetAttributes(target, FileAttributes.ReadOnly);
+
+            Run("filecopy@" + Win("none.txt") + "@" + Win("b.txt"));
+            Assert.Equal("old", File.ReadAllText(target));
+
+            Run("filecopy@" + Win("a.txt") + "@" + Win("b.txt"));
+            Assert.Equal("new", File.ReadAllText(target));
+        }
     }
 }
