@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
+using Microsoft.Win32;
 using Xunit;
 
 namespace MFUtility64.Tests
@@ -31,14 +33,19 @@ namespace MFUtility64.Tests
             info = info ?? new ProcessStartInfo();
             info.FileName = "mono";
             info.Arguments = "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MFUtility64.exe") + "\" \"" + command + "\"";
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            return Output(info);
+        }
+
+        private static string Output(ProcessStartInfo info)
+        {
             info.UseShellExecute = false;
             info.RedirectStandardOutput = true;
-            info.EnvironmentVariables["MONO_IOMAP"] = "all";
             using (Process p = Process.Start(info))
             {
                 string output = p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
-                return output;
+                return output.Trim();
             }
         }
 
@@ -70,6 +77,39 @@ namespace MFUtility64.Tests
 
             Run("filecopy@" + Win("a.txt") + "@" + Win("b.txt"));
             Assert.Equal("new", File.ReadAllText(target));
+        }
+
+        [Fact]
+        public void SharingInfoWritesTheUsersMacEntriesAndDeletesAnOldFile()
+        {
+            // Mono keeps HKLM under MONO_REGISTRY_PATH; the child reads the same store.
+            Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(dir, "registry"));
+            string keyName = @"SOFTWARE\Microsoft\Windows Media Player NSS\3.0\MAC Access Control\S-1-22-1-" + Output(new ProcessStartInfo("id", "-u"));
+            var info = new ProcessStartInfo();
+            info.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(dir, "data");
+
+            Run("sharinginfo", info);
+            string appDir = Directory.GetParent(Directory.GetDirectories(Path.Combine(dir, "data"), "Log", SearchOption.AllDirectories)[0]).FullName;
+            string ini = Path.Combine(appDir, "SharingInfo.ini");
+            Assert.False(File.Exists(ini));
+
+            File.WriteAllText(ini, "[Old]\r\nold=1\r\n");
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(keyName))
+            {
+                key.SetValue("00-11-22-33-44-55", 1);
+                key.SetValue("66-77-88-99-AA-BB", 0);
+            }
+            Run("sharinginfo", info);
+            Assert.Equal(new[] { "[Sharing]", "00-11-22-33-44-55=1", "66-77-88-99-AA-BB=0" }, File.ReadAllLines(ini));
+            for (int i = 0; i < 50 && !Output(new ProcessStartInfo("stat", "-c %A \"" + ini + "\"")).EndsWith("rwx"); i++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.EndsWith("rwxrwxrwx", Output(new ProcessStartInfo("stat", "-c %A \"" + ini + "\"")));
+
+            Registry.LocalMachine.DeleteSubKeyTree(keyName);
+            Run("sharinginfo", info);
+            Assert.False(File.Exists(ini));
         }
     }
 }
