@@ -80,6 +80,17 @@ namespace MFUtility64.Tests
         }
 
         [Fact]
+        public void RegisteRegistersOnlyADll()
+        {
+            File.WriteAllText(Path.Combine(dir, "x.dll"), "");
+            File.WriteAllText(Path.Combine(dir, "notes.txt"), "");
+            var info = new ProcessStartInfo { WorkingDirectory = dir };
+
+            Assert.Equal("regsvr32: registered " + Path.Combine(dir, "x.dll"), Run("registe@" + Win("x.dll"), info));
+            Assert.Equal("", Run("registe@" + Win("notes.txt"), info));
+        }
+
+        [Fact]
         public void SharingInfoWritesTheUsersMacEntriesAndDeletesAnOldFile()
         {
             // Mono keeps HKLM under MONO_REGISTRY_PATH; the child reads the same store.
