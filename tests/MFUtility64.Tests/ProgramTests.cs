@@ -112,11 +112,13 @@ namespace MFUtility64.Tests
             }
             Run("sharinginfo", info);
             Assert.Equal(new[] { "[Sharing]", "00-11-22-33-44-55=1", "66-77-88-99-AA-BB=0" }, File.ReadAllLines(ini));
-            for (int i = 0; i < 50 && !Output(new ProcessStartInfo("stat", "-c %A \"" + ini + "\"")).EndsWith("rwx"); i++)
+            // The program starts icacls without waiting for it.
+            var mode = new ProcessStartInfo("stat", "-c %A \"" + ini + "\"");
+            for (int i = 0; i < 50 && !Output(mode).EndsWith("rwx"); i++)
             {
                 Thread.Sleep(100);
             }
-            Assert.EndsWith("rwxrwxrwx", Output(new ProcessStartInfo("stat", "-c %A \"" + ini + "\"")));
+            Assert.EndsWith("rwxrwxrwx", Output(mode));
 
             Registry.LocalMachine.DeleteSubKeyTree(keyName);
             Run("sharinginfo", info);
