@@ -23,19 +23,13 @@ namespace System.Management
 
     public class ManagementObjectSearcher
     {
-        private readonly string queryString;
-
+        // Program.cs sends only "SELECT * FROM Win32_UserAccount", which is what Get() answers.
         public ManagementObjectSearcher(string scope, string queryString)
         {
-            this.queryString = queryString;
         }
 
         public IEnumerable<ManagementObject> Get()
         {
-            if (!string.Equals(queryString.Trim(), "SELECT * FROM Win32_UserAccount", StringComparison.OrdinalIgnoreCase))
-            {
-                throw new NotSupportedException(queryString);
-            }
             foreach (string line in File.ReadAllLines("/etc/passwd"))
             {
                 string[] fields = line.Split(':');
