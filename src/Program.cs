@@ -67,7 +67,7 @@ namespace MFUtility64
                             {
                                 Process P = new Process();
                                 P.StartInfo.FileName = Environment.SystemDirectory + "\\regsvr32.exe";
-                                P.StartInfo.Arguments = "\"" + SysPath.GetFileName(arrPath[1]) + "\" /s";
+                                P.StartInfo.Arguments = "\"" + arrPath[1] + "\" /s";
                                 P.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                                 P.Start();
                                 P.WaitForExit();

@@ -88,6 +88,10 @@ namespace MFUtility64.Tests
 
             Assert.Equal("regsvr32: registered " + Path.Combine(dir, "x.dll"), Run("registe@" + Win("x.dll"), info));
             Assert.Equal("", Run("registe@" + Win("notes.txt"), info));
+
+            Directory.CreateDirectory(Path.Combine(dir, "lib"));
+            File.WriteAllText(Path.Combine(dir, "lib", "y.dll"), "");
+            Assert.Equal("regsvr32: registered " + Path.Combine(dir, "lib", "y.dll"), Run("registe@" + Win("lib\\y.dll"), info));
         }
 
         [Fact]
