@@ -270,7 +270,8 @@ namespace MFUtility64
                     Microsoft.Win32.RegistryKey keySysata = LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Authentication\LogonUI\SessionData\" + nSessionId.ToString(), false);
                     if (keySysata != null)
                     {
-                        sLogonUserName = keySysata.GetValue("LoggedOnUsername").ToString().Substring(2);
+                        sLogonUserName = keySysata.GetValue("LoggedOnUsername").ToString();
+                        sLogonUserName = sLogonUserName.Substring(sLogonUserName.LastIndexOf('\\') + 1);
                     }
                 }
                 catch (Exception) { }

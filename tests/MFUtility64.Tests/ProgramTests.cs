@@ -114,6 +114,11 @@ namespace MFUtility64.Tests
                 key.SetValue("00-11-22-33-44-55", 1);
                 key.SetValue("66-77-88-99-AA-BB", 0);
             }
+            // A domain account logged on in this session is the current user too.
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Authentication\LogonUI\SessionData\" + Process.GetCurrentProcess().SessionId))
+            {
+                key.SetValue("LoggedOnUsername", @"CONTOSO\" + Environment.UserName);
+            }
             Run("sharinginfo", info);
             Assert.Equal(new[] { "[Sharing]", "00-11-22-33-44-55=1", "66-77-88-99-AA-BB=0" }, File.ReadAllLines(ini));
             // The program starts icacls without waiting for it.
