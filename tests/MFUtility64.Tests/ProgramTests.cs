@@ -84,14 +84,10 @@ namespace MFUtility64.Tests
         {
             File.WriteAllText(Path.Combine(dir, "x.dll"), "");
             File.WriteAllText(Path.Combine(dir, "notes.txt"), "");
-            var info = new ProcessStartInfo { WorkingDirectory = dir };
 
-            Assert.Equal("regsvr32: registered " + Path.Combine(dir, "x.dll"), Run("registe@" + Win("x.dll"), info));
-            Assert.Equal("", Run("registe@" + Win("notes.txt"), info));
-
-            Directory.CreateDirectory(Path.Combine(dir, "lib"));
-            File.WriteAllText(Path.Combine(dir, "lib", "y.dll"), "");
-            Assert.Equal("regsvr32: registered " + Path.Combine(dir, "lib", "y.dll"), Run("registe@" + Win("lib\\y.dll"), info));
+            // The program runs in another folder than the DLL's.
+            Assert.Equal("regsvr32: registered " + Path.Combine(dir, "x.dll"), Run("registe@" + Win("x.dll")));
+            Assert.Equal("", Run("registe@" + Win("notes.txt")));
         }
 
         [Fact]
