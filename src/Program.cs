@@ -267,10 +267,10 @@ namespace MFUtility64
  
                 try
                 {
-                    Microsoft.Win32.RegistryKey keySysata = LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Authentication\LogonUI\SessionData\" + nSessionId.ToString(), false);
-                    if (keySysata != null)
+                    Microsoft.Win32.RegistryKey keySessionData = LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Authentication\LogonUI\SessionData\" + nSessionId.ToString(), false);
+                    if (keySessionData != null)
                     {
-                        sLogonUserName = keySysata.GetValue("LoggedOnUsername").ToString();
+                        sLogonUserName = keySessionData.GetValue("LoggedOnUsername").ToString();
                         sLogonUserName = sLogonUserName.Substring(sLogonUserName.LastIndexOf('\\') + 1);
                     }
                 }
