@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using System.IO;
 using System.Diagnostics;
 
-using SysPath = System.IO.Path;
 using Microsoft.Win32;
 using System.Management;
 
@@ -63,7 +62,7 @@ namespace MFUtility64
                     case "registe" :
                         try
                         {
-                            if (SysPath.GetExtension(arrPath[1]).ToLowerInvariant() == ".dll")
+                            if (Path.GetExtension(arrPath[1]).ToLowerInvariant() == ".dll")
                             {
                                 Process P = new Process();
                                 P.StartInfo.FileName = Environment.SystemDirectory + "\\regsvr32.exe";
@@ -286,7 +285,7 @@ namespace MFUtility64
                 }
                 else
                 {
-                    string strDrive = SysPath.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
+                    string strDrive = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
                     Rootpath = strDrive + @"\Users\" + sLogonUserName + @"\AppData\Local\SELSALIO Software\SELSALIO Media FUNtasia";
                     if (!Directory.Exists(Rootpath))
                     {
