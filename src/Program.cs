@@ -89,7 +89,7 @@ namespace MFUtility64
                                 File.SetAttributes(strUserPath + "\\SharingInfo.ini", FileAttributes.Normal);
                                 File.Delete(strUserPath + "\\SharingInfo.ini");
                             }                            
-                            isShareingServiceByMacAddress(ShowUserSID(), strUserPath + "\\SharingInfo.ini");
+                            WriteSharingMacAddresses(ShowUserSID(), strUserPath + "\\SharingInfo.ini");
                             executeFileRightChange(strUserPath + "\\SharingInfo.ini");
                         }
                         catch (Exception)
@@ -188,7 +188,7 @@ namespace MFUtility64
             return strUserSID;
         }
 
-        private static string isShareingServiceByMacAddress(string sUserSID, string sSetPath)
+        private static string WriteSharingMacAddresses(string sUserSID, string sSetPath)
         {
             Microsoft.Win32.RegistryKey keyLocalMachine = Microsoft.Win32.Registry.LocalMachine;
             Microsoft.Win32.RegistryKey m_regkey;
